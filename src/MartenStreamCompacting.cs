@@ -51,7 +51,7 @@ internal sealed class MartenStreamCompacting: StreamCompactingExecution<Document
     protected override IEventStoreOperations EventsFor(DocumentSessionBase session) => session.Events;
 
     protected override async ValueTask<T?> BuildAggregateAsync<T>(DocumentSessionBase session,
-        IReadOnlyList<IEvent> events, CancellationToken token)
+        IReadOnlyList<IEvent> events, CancellationToken token) where T : class
     {
         var aggregate = await FindAggregator<T>(session).BuildAsync(events, session, default, token).ConfigureAwait(false);
 
