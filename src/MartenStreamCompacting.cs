@@ -125,7 +125,6 @@ internal sealed class MartenStreamCompacting: StreamCompactingExecution<Document
                 $"(sequence {last.Sequence}) yet: these async projections or subscriptions have not processed its " +
                 $"events: {string.Join(", ", behind)}. Compacting deletes them, so those would never see them. " +
                 "Nothing was compacted; try again once they caught up."
-
             );
         }
     }
