@@ -112,10 +112,10 @@ internal sealed class MartenStreamCompacting: StreamCompactingExecution<Document
         // Where a tenanted row exists, it supersedes the identity row.
         var behind = shards
             .Select(x => (identity: progress.ContainsKey(x.tenanted) ? x.tenanted : x.identity,
-                behind: progress.TryGetValue(x.tenanted, out var tenanted) ? tenanted
-                    : (progress.GetValueOrDefault(x.identity))))
-            .Where(x => x.behind < last.Sequence)
-            .Select(x => $"{x.identity} (at {x.behind})")
+                sequence: progress.TryGetValue(x.tenanted, out var tenanted) ? tenanted
+                    : progress.GetValueOrDefault(x.identity)))
+            .Where(x => x.sequence < last.Sequence)
+            .Select(x => $"{x.identity} (at {x.sequence})")
             .ToArray();
 
         if (behind.Length != 0)
